@@ -43,7 +43,7 @@ syncCmd.SetHandler(async (DirectoryInfo install, string baseUrl, string env) =>
         var manifestUrl = Join(baseUrl, "App", env, "manifest.json");
         // The trailing slash is kept so chunk names can be appended straight onto this URL.
         var chunkUrl = Join(baseUrl, "App", env, "chunks") + "/";
-        await SyncService.SyncAsync(install.FullName, manifestUrl, chunkUrl);
+        await SyncService.SyncAsync(install.FullName, manifestUrl, chunkUrl, repair: false);
     }
     catch (Exception ex)
     {
@@ -146,4 +146,6 @@ var root = new RootCommand("Northgate game sync engine (chunk CAS)")
     syncLocalCmd
 };
 // The same install option object is shared by every subcommand, so "-i" works on each of them.
-return await root.InvokeAsync(args);
+var exitCode = await root.InvokeAsync(args);
+// A handler reports its failure through Environment.ExitCode, which InvokeAsync does not return.
+return exitCode != 0 ? exitCode : Environment.ExitCode;

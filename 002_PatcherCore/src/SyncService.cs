@@ -246,7 +246,7 @@ public static class SyncService
         };
     }
 
-    private static void AssembleFile(string installRoot, CasStore cas, ContentManifest manifest, ManifestFile file)
+    internal static void AssembleFile(string installRoot, CasStore cas, ContentManifest manifest, ManifestFile file)
     {
         var dest = ToAbsolute(installRoot, file.Path);
         var directory = Path.GetDirectoryName(dest);
@@ -287,7 +287,7 @@ public static class SyncService
         File.Move(temp, dest, overwrite: true);
     }
 
-    private static string ToAbsolute(string root, string relative)
+    internal static string ToAbsolute(string root, string relative)
     {
         return Path.Combine(root, relative.Replace('/', Path.DirectorySeparatorChar));
     }
