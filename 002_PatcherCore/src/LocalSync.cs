@@ -45,38 +45,6 @@ public static class LocalSync
             cas.PutChunkAtomic(hash, data);
         }
 
-        for (var i = 0; i < filesToFix.Count; i++)
-        {
-            var file = filesToFix[i];
-            SyncService.AssembleFile(installRoot, cas, manifest, file);
-            JsonProgress.Write(new ProgressEvent
-            {
-                Type = "progress",
-                Phase = "assemble",
-                Percent = 100.0 * (i + 1) / filesToFix.Count,
-                Path = file.Path,
-                Message = "Wrote " + file.Path,
-            });
-        }
-
-        // Assembled files were hash-checked as they were written; the rest must still be in place.
-        foreach (var entry in manifest.Files)
-        {
-            var path = SyncService.ToAbsolute(installRoot, entry.Path);
-            if (!File.Exists(path) || new FileInfo(path).Length != entry.Size)
-            {
-                throw new InvalidOperationException($"Missing/size mismatch: {entry.Path}");
-            }
-        }
-
-        ManifestIO.SaveState(installRoot, new InstallState
-        {
-            ContentVersion = manifest.ContentVersion,
-            Env = manifest.Env,
-            LastSyncUtc = DateTime.UtcNow.ToString("O"),
-            Ready = true,
-        });
-
-        JsonProgress.Done("sync-local", $"{manifest.Env} {manifest.ContentVersion} ready");
+        SyncService.FinishSync(installRoot, cas, manifest, filesToFix, repair: false);
     }
 }

@@ -166,6 +166,14 @@ public static class SyncService
             throw new InvalidOperationException("Chunk download failed:\n" + string.Join("\n", errors.Take(15)));
         }
 
+        FinishSync(installRoot, cas, manifest, filesToFix, repair, ct);
+    }
+
+    /// <summary>
+    /// Assembles the files to fix from the chunk store, checks the install, writes its state and reports done.
+    /// </summary>
+    internal static void FinishSync(string installRoot, CasStore cas, ContentManifest manifest, List<ManifestFile> filesToFix, bool repair, CancellationToken ct = default)
+    {
         for (var i = 0; i < filesToFix.Count; i++)
         {
             ct.ThrowIfCancellationRequested();
@@ -246,7 +254,7 @@ public static class SyncService
         };
     }
 
-    internal static void AssembleFile(string installRoot, CasStore cas, ContentManifest manifest, ManifestFile file)
+    private static void AssembleFile(string installRoot, CasStore cas, ContentManifest manifest, ManifestFile file)
     {
         var dest = ToAbsolute(installRoot, file.Path);
         var directory = Path.GetDirectoryName(dest);
