@@ -40,9 +40,9 @@ syncCmd.SetHandler(async (DirectoryInfo install, string baseUrl, string env) =>
 {
     try
     {
-        var manifestUrl = Join(baseUrl, "App", env, "manifest.json");
+        var manifestUrl = Join(baseUrl, "App", env, PatchConstants.ManifestFileName);
         // The trailing slash is kept so chunk names can be appended straight onto this URL.
-        var chunkUrl = Join(baseUrl, "App", env, "chunks") + "/";
+        var chunkUrl = Join(baseUrl, "App", env, PatchConstants.ChunksDirectoryName) + "/";
         await SyncService.SyncAsync(install.FullName, manifestUrl, chunkUrl, repair: false);
     }
     catch (Exception ex)
@@ -62,8 +62,8 @@ repairCmd.SetHandler(async (DirectoryInfo install, string baseUrl, string env) =
 {
     try
     {
-        var manifestUrl = Join(baseUrl, "App", env, "manifest.json");
-        var chunkUrl = Join(baseUrl, "App", env, "chunks") + "/";
+        var manifestUrl = Join(baseUrl, "App", env, PatchConstants.ManifestFileName);
+        var chunkUrl = Join(baseUrl, "App", env, PatchConstants.ChunksDirectoryName) + "/";
         await SyncService.SyncAsync(install.FullName, manifestUrl, chunkUrl, repair: true);
     }
     catch (Exception ex)
@@ -81,8 +81,8 @@ verifyCmd.SetHandler(async (DirectoryInfo install, string baseUrl, string env) =
 {
     try
     {
-        using var http = new System.Net.Http.HttpClient();
-        var manifestUrl = Join(baseUrl, "App", env, "manifest.json");
+        using var http = new HttpClient();
+        var manifestUrl = Join(baseUrl, "App", env, PatchConstants.ManifestFileName);
         var manifest = await ManifestIO.DownloadAsync(manifestUrl, http);
         int bad = 0;
         foreach (var f in manifest.Files)
@@ -126,8 +126,8 @@ syncLocalCmd.SetHandler(async (DirectoryInfo install, DirectoryInfo localOut) =>
 {
     try
     {
-        var manifestPath = Path.Combine(localOut.FullName, "manifest.json");
-        var chunkDir = Path.Combine(localOut.FullName, "chunks");
+        var manifestPath = Path.Combine(localOut.FullName, PatchConstants.ManifestFileName);
+        var chunkDir = Path.Combine(localOut.FullName, PatchConstants.ChunksDirectoryName);
         await LocalSync.RunAsync(install.FullName, manifestPath, chunkDir);
     }
     catch (Exception ex)
